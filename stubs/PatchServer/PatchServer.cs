@@ -69,7 +69,9 @@ public sealed class PatchServer : IDisposable
             }
             var bytes = await File.ReadAllBytesAsync(path);
             response.ContentLength64 = bytes.Length;
-            await response.OutputStream.WriteAsync(bytes);
+            // A client that stops reading ends its own request, not the server.
+            try { await response.OutputStream.WriteAsync(bytes); }
+            catch (HttpListenerException) { }
         }
     }
 
