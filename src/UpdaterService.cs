@@ -436,11 +436,11 @@ public sealed class UpdaterService : IDisposable
             var receipt = Path.Combine(stage, ".dragon-state.json");
             Directory.CreateDirectory(stage);
             File.WriteAllText(receipt, JsonSerializer.Serialize(manifest, ConfigLoader.JsonOptions));
-            var receiptBackup = new CommitEntry(receiptTarget, Path.Combine(backup, ".dragon-state.json"));
-            operations.Add(receiptBackup);
+            var receiptEntry = new CommitEntry(receiptTarget, Path.Combine(backup, ".dragon-state.json"));
+            operations.Add(receiptEntry);
             Directory.CreateDirectory(backup);
-            if (File.Exists(receiptTarget)) { File.Move(receiptTarget, receiptBackup.Backup); receiptBackup.HadOld = true; }
-            File.Move(receipt, receiptTarget); receiptBackup.Installed = true;
+            if (File.Exists(receiptTarget)) { File.Move(receiptTarget, receiptEntry.Backup); receiptEntry.HadOld = true; }
+            File.Move(receipt, receiptTarget); receiptEntry.Installed = true;
         }
         catch (Exception ex)
         {
